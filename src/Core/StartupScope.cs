@@ -1,0 +1,3 @@
+namespace GalteLix.Core;
+
+public enum StartupScope { User, Machine, Folder }

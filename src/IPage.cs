@@ -1,0 +1,11 @@
+using System.Windows.Controls;
+
+namespace GalteLix;
+
+/// <summary>
+/// Pages implement this to react each time they are shown.
+/// </summary>
+public interface IPage
+{
+    void OnShown();
+}
