@@ -4,7 +4,7 @@ using System.Linq;
 using System.Threading;
 using System.Windows;
 using GalteLix.Core;
-using GalteLix.Core.Ui;
+using static GalteLix.Core.Ui;
 
 namespace GalteLix;
 

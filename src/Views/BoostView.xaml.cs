@@ -10,7 +10,7 @@ using System.Windows.Media.Animation;
 using System.Windows.Threading;
 using Microsoft.Win32;
 using GalteLix.Core;
-using GalteLix.Core.Ui;
+using static GalteLix.Core.Ui;
 
 namespace GalteLix.Views
 {

@@ -5,7 +5,7 @@ using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Controls;
 using GalteLix.Core;
-using GalteLix.Core.Ui;
+using static GalteLix.Core.Ui;
 
 namespace GalteLix.Views;
 
@@ -114,7 +114,7 @@ public partial class CleanerView : UserControl, IPage
         try
         {
             long freed;
-            using (Busy.Invoke(Loc.Get("Cl.Cleaning")))
+            using (Busy.Invoke(Loc.Get("Cl.Cleaning"), null))
                 freed = await Task.Run(() => todo.Sum(Cleaner.Clean));
 
             // The entry carries English and Arabic titles; the detail text is English only.

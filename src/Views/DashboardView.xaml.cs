@@ -8,7 +8,7 @@ using System.Windows.Controls;
 using System.Windows.Media;
 using System.Windows.Media.Animation;
 using GalteLix.Core;
-using GalteLix.Core.Ui;
+using static GalteLix.Core.Ui;
 
 namespace GalteLix.Views;
 

@@ -5,7 +5,7 @@ using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Controls;
 using GalteLix.Core;
-using GalteLix.Core.Ui;
+using static GalteLix.Core.Ui;
 
 namespace GalteLix.Views
 {
@@ -111,7 +111,7 @@ namespace GalteLix.Views
             if (orphans > 0)
             {
                 int n;
-                using (Busy.Invoke(Loc.Get("Rp.Reverting")))
+                using (Busy.Invoke(Loc.Get("Rp.Reverting"), null))
                     n = await Task.Run(() => TweakEngine.RevertOrphans(games));
                 // The history record carries the text in two languages.
                 History.Add("revert", true, $"{n} leftover settings from older versions restored", $"تمت إعادة {n} إعداداً متبقياً من إصدارات سابقة");

@@ -8,7 +8,7 @@ using System.Windows.Controls;
 using Microsoft.Win32;
 using GalteLix.Controls;
 using GalteLix.Core;
-using GalteLix.Core.Ui;
+using static GalteLix.Core.Ui;
 
 namespace GalteLix.Views
 {
@@ -165,8 +165,8 @@ namespace GalteLix.Views
                           + Loc.Format("Pr.Confirm", todo.Count);
             if (!await Ui.Confirm.Invoke(Loc.Format("Pr.ConfirmTitle", p.Title), text, Loc.Get("Pr.Apply"))) return;
             // The history entry is added before the batch runs, in both English and Arabic text.
-            History.Add("profile", apply: true, "Profile: " + p.TitleEn, "ملف إعدادات: " + p.TitleAr);
-            await TweakEngine.RunBatchAsync(todo, applying: true);
+            History.Add("profile", ok: true, "Profile: " + p.TitleEn, "ملف إعدادات: " + p.TitleAr);
+            await TweakEngine.RunBatchAsync(todo, on: true);
         }
 
         private void OnExport(object sender, RoutedEventArgs e)
@@ -218,9 +218,9 @@ namespace GalteLix.Views
             if (!await Ui.Confirm.Invoke(Loc.Format("Pr.ConfirmTitle", file.Name ?? ""), text, Loc.Get("Pr.Apply"))) return;
             // Boost choices are applied once confirmed, even when no tweak is pending.
             Profiles.ApplyBoostChoices(file);
-            History.Add("profile", apply: true, "Imported profile: " + file.Name, "استيراد ملف إعدادات: " + file.Name);
+            History.Add("profile", ok: true, "Imported profile: " + file.Name, "استيراد ملف إعدادات: " + file.Name);
             if (todo.Count == 0) { Toast.Invoke(Loc.Get("Dash.AllDone"), ToastKind.Success); return; }
-            await TweakEngine.RunBatchAsync(todo, applying: true);
+            await TweakEngine.RunBatchAsync(todo, on: true);
         }
 
         private void UpdateUpdateText(string? status)

@@ -4,7 +4,7 @@ using System.Windows;
 using System.Windows.Controls;
 using GalteLix.Controls;
 using GalteLix.Core;
-using GalteLix.Core.Ui;
+using static GalteLix.Core.Ui;
 
 namespace GalteLix.Views
 {

@@ -5,7 +5,7 @@ using System.Linq;
 using System.Windows;
 using System.Windows.Controls;
 using GalteLix.Core;
-using GalteLix.Core.Ui;
+using static GalteLix.Core.Ui;
 
 namespace GalteLix.Views
 {
@@ -126,9 +126,9 @@ namespace GalteLix.Views
             var todo = TweakEngine.In(_category).Where(t => t.Recommended && !t.IsOn).ToList();
             if (todo.Count == 0) { Toast.Invoke(Loc.Get("Dash.AllDone"), ToastKind.Success); return; }
 
-            if (!await Confirm.Invoke(Loc.Get("Tw.ApplyRecommended"), PreviewBuilder.Build(todo, apply: true), Loc.Get("Common.Continue"))) return;
+            if (!await Confirm.Invoke(Loc.Get("Tw.ApplyRecommended"), PreviewBuilder.Build(todo, applying: true), Loc.Get("Common.Continue"))) return;
 
-            await TweakEngine.RunBatchAsync(todo, true, restorePoint: true);
+            await TweakEngine.RunBatchAsync(todo, true, askedForPoint: true);
         }
 
         private async void OnRevertAll(object sender, RoutedEventArgs e)
@@ -140,9 +140,9 @@ namespace GalteLix.Views
                 .ToList();
             if (todo.Count == 0) return;
 
-            if (!await Confirm.Invoke(Loc.Get("Tw.RevertAll"), PreviewBuilder.Build(todo, apply: false), Loc.Get("Common.Continue"))) return;
+            if (!await Confirm.Invoke(Loc.Get("Tw.RevertAll"), PreviewBuilder.Build(todo, applying: false), Loc.Get("Common.Continue"))) return;
 
-            await TweakEngine.RunBatchAsync(todo, false, restorePoint: true);
+            await TweakEngine.RunBatchAsync(todo, false, askedForPoint: true);
         }
     }
 }
