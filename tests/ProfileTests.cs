@@ -7,7 +7,7 @@ using Xunit;
 
 namespace GalteLix.Tests
 {
-    public class ProfileTests
+    public class ProfileTests : IClassFixture<SettingsGuard>
     {
         [Fact]
         public async Task ExportedProfileImportsWithItsChoices()

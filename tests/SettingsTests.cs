@@ -5,7 +5,7 @@ using Xunit;
 
 namespace GalteLix.Tests
 {
-    public class SettingsTests
+    public class SettingsTests : IClassFixture<SettingsGuard>
     {
         sealed class Row : ILocalized
         {
@@ -16,10 +16,7 @@ namespace GalteLix.Tests
         [Fact]
         public void ValuesSurviveAReReadAndObsoleteOnesGo()
         {
-            bool tray = Settings.KeepInTray;
-            try
-            {
-                using (var b = Reg.Base(RegistryHive.CurrentUser)) b.DeleteSubKeyTree(@"Software\GalteLix", false);
+            using (var b = Reg.Base(RegistryHive.CurrentUser)) b.DeleteSubKeyTree(@"Software\GalteLix", false);
                 Assert.True(Settings.AutoRestorePoint);
                 Assert.False(Settings.KeepInTray);
                 Assert.Equal("", Settings.LastUpdateCheck);
@@ -35,12 +32,6 @@ namespace GalteLix.Tests
                 Assert.Null(Reg.Get(RegistryHive.CurrentUser, @"Software\GalteLix", "OldTheme"));
                 Assert.True(Settings.KeepInTray);
                 Assert.True(GameBooster.ReadChoice("timer", false));
-            }
-            finally
-            {
-                Settings.KeepInTray = tray;
-                Settings.LastUpdateCheck = "";
-            }
         }
 
         [Fact]

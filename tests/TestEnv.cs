@@ -119,4 +119,34 @@ namespace GalteLix.Tests
             }
         }
     }
+    /// <summary>Class fixture for tests that change the program's own settings: puts
+    /// HKCU\Software\GalteLix back exactly as it was.</summary>
+    public sealed class SettingsGuard : IDisposable
+    {
+        const string Path = @"Software\GalteLix";
+        readonly Dictionary<string, string> _before;
+
+        public SettingsGuard()
+        {
+            using (var b = Reg.Base(RegistryHive.CurrentUser))
+            using (var k = b.OpenSubKey(Path))
+                _before = k?.GetValueNames().ToDictionary(n => n, n => RegOp.CaptureValue(k, n));
+        }
+
+        public void Dispose()
+        {
+            using (var b = Reg.Base(RegistryHive.CurrentUser))
+            {
+                if (_before == null)
+                {
+                    using (var k = b.OpenSubKey(Path)) k?.Flush();
+                    b.DeleteSubKeyTree(Path, false);
+                    return;
+                }
+                using (var k = b.CreateSubKey(Path))
+                    foreach (string name in k.GetValueNames().Where(n => !_before.ContainsKey(n))) k.DeleteValue(name);
+                foreach (var value in _before) RegOp.RestoreValue(b, Path, value.Key, value.Value);
+            }
+        }
+    }
 }

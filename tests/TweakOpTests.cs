@@ -6,7 +6,7 @@ using Xunit;
 
 namespace GalteLix.Tests
 {
-    public class TweakOpTests
+    public class TweakOpTests : IClassFixture<SettingsGuard>
     {
         static bool RegistryOnly(Tweak t) =>
             t.Ops.Count > 0 && t.Ops.All(o => o is RegOp || o is RegKeyOp || o is DxSettingOp || o is QosPolicyOp);
@@ -37,15 +37,59 @@ namespace GalteLix.Tests
                 // First with nothing there: every value the apply wrote goes again, and the keys it made.
                 foreach (var t in registryTweaks) ApplyAndRevert(t);
 
-                // Then with other values already there: each comes back with its kind.
+                // Then with other values of every kind already there: each comes back with its kind.
+                var seeds = new (object, RegistryValueKind)[]
+                {
+                    ("seed", RegistryValueKind.String), ("%TEMP%\\seed", RegistryValueKind.ExpandString),
+                    (12345, RegistryValueKind.DWord), (1L << 40, RegistryValueKind.QWord),
+                    (new byte[] { 1, 2, 255 }, RegistryValueKind.Binary), (new[] { "a", "", "b:c" }, RegistryValueKind.MultiString),
+                };
+                int i = 0;
                 foreach (var op in registryTweaks.SelectMany(t => t.Ops).OfType<RegOp>())
                 {
                     var (hive, path, name) = Reg.Parse(op.Key);
-                    Reg.Set(hive, path, name, "seed-" + name, RegistryValueKind.ExpandString);
+                    var (value, kind) = seeds[i++ % seeds.Length];
+                    Reg.Set(hive, path, name, value, kind);
                 }
                 foreach (var t in registryTweaks) ApplyAndRevert(t);
-                var op0 = Reg.Parse(registryTweaks.SelectMany(t => t.Ops).OfType<RegOp>().First().Key);
-                Assert.Equal("EXPAND:seed-" + op0.name, RegOp.CaptureValue(Reg.Base(op0.hive).OpenSubKey(op0.path), op0.name));
+            }
+            finally { Reg.RemoveAdded(clean); }
+        }
+
+        [Fact]
+        public void FirstOriginalWinsAndDefaultsStandInForALostBackup()
+        {
+            var edge = TweakCatalog.Build().Single(t => t.Id == "perf.edge");
+            var op = (RegOp)edge.Ops[0];
+            var (hive, path, name) = Reg.Parse(op.Key);
+            var clean = Reg.Dump();
+            try
+            {
+                // As on Windows, the policies key is there; the tweak's own key is not.
+                using (var b = Reg.Base(hive)) b.CreateSubKey(@"SOFTWARE\Policies\Microsoft").Dispose();
+                op.Apply();
+                Reg.Set(hive, path, name, 7, RegistryValueKind.DWord);
+                op.Apply();
+                op.Revert();
+                Assert.Null(Reg.Get(hive, path, name));
+                Assert.False(Reg.Exists(hive, path));
+                Assert.True(Reg.Exists(hive, @"SOFTWARE\Policies\Microsoft"));
+
+                // A key that holds something else stays.
+                Reg.Set(hive, path, "Other", 1, RegistryValueKind.DWord);
+                op.Apply();
+                op.Revert();
+                Assert.Equal(1, Reg.Get(hive, path, "Other"));
+
+                // With its backup gone, a revert writes the Windows default, or deletes when there is none.
+                var priority = (RegOp)TweakCatalog.Build().Single(t => t.Id == "perf.priority").Ops[0];
+                var p = Reg.Parse(priority.Key);
+                Reg.Set(p.hive, p.path, p.name, 0x26, RegistryValueKind.DWord);
+                priority.Revert();
+                Assert.Equal(2, Reg.Get(p.hive, p.path, p.name));
+                Reg.Set(hive, path, name, 0, RegistryValueKind.DWord);
+                op.Revert();
+                Assert.Null(Reg.Get(hive, path, name));
             }
             finally { Reg.RemoveAdded(clean); }
         }
@@ -118,18 +162,15 @@ namespace GalteLix.Tests
         public void PreviewNamesEachChangeAndTheRestorePoint()
         {
             var tweaks = TweakCatalog.Build().Where(t => t.Id == "perf.svchost" || t.Id == "ui.ext").ToList();
-            bool auto = Settings.AutoRestorePoint;
-            try
-            {
-                Settings.AutoRestorePoint = true;
-                string apply = PreviewBuilder.Build(tweaks, applying: true);
-                string revert = PreviewBuilder.Build(tweaks);
-                foreach (var t in tweaks) Assert.Contains(t.Title, apply);
-                Assert.Contains(Loc.Get("Tw.Restart"), apply);
-                Assert.Contains("restore point", apply);
-                Assert.DoesNotContain("restore point", revert);
-            }
-            finally { Settings.AutoRestorePoint = auto; }
+            Settings.AutoRestorePoint = true;
+            string apply = PreviewBuilder.Build(tweaks, applying: true);
+            string revert = PreviewBuilder.Build(tweaks);
+            foreach (var t in tweaks) Assert.Contains(t.Title, apply);
+            Assert.Contains(Loc.Get("Tw.Restart"), apply);
+            Assert.Contains("restore point", apply);
+            Assert.DoesNotContain("restore point", revert);
+            Settings.AutoRestorePoint = false;
+            Assert.DoesNotContain("restore point", PreviewBuilder.Build(tweaks, applying: true));
         }
     }
 }

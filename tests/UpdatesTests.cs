@@ -10,7 +10,7 @@ using Xunit;
 namespace GalteLix.Tests
 {
     /// <summary>The update feed is served by the test itself, on this machine only.</summary>
-    public class UpdatesTests : IDisposable
+    public class UpdatesTests : IDisposable, IClassFixture<SettingsGuard>
     {
         readonly HttpListener _server = new HttpListener();
         readonly string _url;
@@ -43,8 +43,6 @@ namespace GalteLix.Tests
         public void Dispose()
         {
             _server.Close();
-            Settings.UpdateFeed = "";
-            Settings.LastUpdateCheck = "";
         }
 
         [Fact]
