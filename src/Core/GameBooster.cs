@@ -156,16 +156,6 @@ namespace GalteLix.Core
                 "يوقف إرسال بيانات التشخيص أثناء اللعب."),
         };
 
-        [StructLayout(LayoutKind.Sequential)]
-        struct MemoryStatus
-        {
-            public uint Length, MemoryLoad;
-            public ulong TotalPhys, AvailPhys, TotalPageFile, AvailPageFile, TotalVirtual, AvailVirtual, AvailExtendedVirtual;
-        }
-
-        [DllImport("kernel32.dll", SetLastError = true)]
-        private static extern bool GlobalMemoryStatusEx(ref MemoryStatus status);
-
         [DllImport("kernel32.dll", SetLastError = true)]
         private static extern SafeProcessHandle OpenProcess(uint access, bool inherit, int pid);
 
@@ -313,8 +303,8 @@ namespace GalteLix.Core
 
         static long AvailableBytes()
         {
-            MemoryStatus m = new MemoryStatus { Length = (uint)Marshal.SizeOf(typeof(MemoryStatus)) };
-            return GlobalMemoryStatusEx(ref m) ? (long)m.AvailPhys : 0;
+            Native.MEMORYSTATUSEX m = new Native.MEMORYSTATUSEX();
+            return Native.GlobalMemoryStatusEx(m) ? (long)m.ullAvailPhys : 0;
         }
 
         static void SetTimer()

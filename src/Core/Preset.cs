@@ -5,22 +5,15 @@ namespace GalteLix.Core
     {
         public Preset(string id, string glyph, string titleEn, string titleAr, string descEn, string descAr, string[] ids)
         {
-            Id = id; Glyph = glyph;
             TitleEn = titleEn; TitleAr = titleAr;
-            DescriptionEn = descEn; DescriptionAr = descAr;
             Ids = ids;
         }
 
-        public string Id { get; }
-        public string Glyph { get; }
         public string TitleEn { get; }
         public string TitleAr { get; }
-        public string DescriptionEn { get; }
-        public string DescriptionAr { get; }
         public string[] Ids { get; }
 
         /// <summary>Read again when the list is rebound after a language switch.</summary>
         public string Title => Loc.Pick(TitleEn, TitleAr);
-        public string Description => Loc.Pick(DescriptionEn, DescriptionAr);
     }
 }

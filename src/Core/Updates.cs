@@ -54,13 +54,10 @@ namespace GalteLix.Core
             }
             Settings.LastUpdateCheck = DateTime.Now.ToString("yyyy-MM-dd HH:mm");
 
-            // Tags are written like "v1.4.0"; the download page is opened by the shell, so only a
-            // web address is taken.
+            // Tags are written like "v1.4.0".
             if (release == null || !Version.TryParse((release.Tag ?? "").Trim().TrimStart('v', 'V'), out Version latest))
                 throw new InvalidDataException(Loc.Pick("The update feed did not name a version.", "لم تذكر خلاصة التحديثات رقم إصدار."));
-            if (!Uri.TryCreate(release.Url, UriKind.Absolute, out Uri page) || (page.Scheme != Uri.UriSchemeHttps && page.Scheme != Uri.UriSchemeHttp))
-                throw new InvalidDataException(Loc.Pick("The update feed did not name a download page.", "لم تذكر خلاصة التحديثات صفحة التنزيل."));
-            return new Result { Latest = latest, IsNewer = Normal(latest) > Normal(Current), Url = page.AbsoluteUri };
+            return new Result { Latest = latest, IsNewer = Normal(latest) > Normal(Current), Url = release.Url };
         }
 
         /// <summary>Missing parts count as 0, so 1.4 and 1.4.0 are the same version.</summary>
