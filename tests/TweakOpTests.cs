@@ -97,8 +97,8 @@ namespace GalteLix.Tests
         [Fact]
         public void DxSettingLeavesTheOtherEntriesAlone()
         {
-            var windowed = TweakCatalog.Build().Single(t => t.Id == "game.windowed");
-            var op = windowed.Ops.OfType<DxSettingOp>().Single();
+            // game.windowed's op: the tweak is for Windows 11, which Mono never counts as.
+            var op = new DxSettingOp(DxSettingOp.GlobalValue, "SwapEffectUpgradeEnable", "1");
             var clean = Reg.Dump();
             try
             {
@@ -110,6 +110,25 @@ namespace GalteLix.Tests
                 op.Revert();
                 Assert.Equal("VRROptimizeEnable=1;SwapEffectUpgradeEnable=0;", Reg.Get(RegistryHive.CurrentUser, DxSettingOp.RegPath, DxSettingOp.GlobalValue));
                 Assert.False(BackupStore.TryGet(op.Key, out _));
+            }
+            finally { Reg.RemoveAdded(clean); }
+        }
+
+        [Fact]
+        public void CatalogHoldsOnlyTheTweaksThatApplyHere()
+        {
+            bool win11 = OsInfo.Target == OsTarget.Win11;
+            var ids = TweakCatalog.Build().Select(t => t.Id).ToList();
+            Assert.Contains(win11 ? "ui.widgets" : "ui.news", ids);
+            Assert.DoesNotContain(win11 ? "ui.news" : "ui.widgets", ids);
+            Assert.DoesNotContain("game.memcompress", ids);
+
+            var clean = Reg.Dump();
+            try
+            {
+                // Once the SysMain service is installed, its tweak is listed.
+                Reg.Set(RegistryHive.LocalMachine, @"SYSTEM\CurrentControlSet\Services\SysMain", "Start", 2, RegistryValueKind.DWord);
+                Assert.Contains("game.memcompress", TweakCatalog.Build().Select(t => t.Id));
             }
             finally { Reg.RemoveAdded(clean); }
         }

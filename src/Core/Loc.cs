@@ -124,7 +124,7 @@ namespace GalteLix.Core
             { "Cat.Privacy", "Less telemetry, fewer ads and less activity tracking.", "تقليل القياس عن بُعد والإعلانات وتتبع النشاط." },
             { "Cat.Services", "Background services you can set to manual or turn off.", "خدمات تعمل في الخلفية يمكن جعلها يدوية أو إيقافها." },
             { "Cat.Network", "Lower latency and a steadier connection for games and downloads.", "تأخير أقل واتصال أكثر ثباتاً للألعاب والتنزيلات." },
-            { "Cat.Interface", "Animations, visual effects and how Explorer and the taskbar behave.", "الحركات والمؤثرات المرئية وسلوك مستكشف الملفات وشريط المهام." },
+            { "Cat.Interface", "Widgets, News and interests, Start menu suggestions and file extensions.", "الأدوات والأخبار والاهتمامات واقتراحات قائمة ابدأ وامتدادات الملفات." },
             { "Cat.Power", "Power plan and power saving for the processor and devices.", "خطة الطاقة وتوفير الطاقة للمعالج والأجهزة." },
             // ---- Tweaks (Tw.) and preview (Preview.) ----
             { "Tw.Active", "{0} of {1} active", "{0} من {1} مفعّل" },
