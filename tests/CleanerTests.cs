@@ -1,6 +1,8 @@
 using System;
 using System.Diagnostics;
 using System.IO;
+using System.Reflection;
+using System.Runtime.InteropServices;
 using GalteLix.Core;
 using Xunit;
 
@@ -70,6 +72,16 @@ namespace GalteLix.Tests
             var linked = new CleanItem("link", "L", "L", "d", "d", () => new[] { Path.Combine(_root, "link") });
             Assert.Equal(0, Cleaner.Clean(linked));
             Assert.True(File.Exists(Path.Combine(_outside, "precious.txt")));
+        }
+
+        [Fact]
+        public void RecycleBinQueryHasTheLayoutOfThisProcess()
+        {
+            // SHQueryRecycleBin refuses a structure whose size is not Windows' own: 20 bytes packed in a
+            // 32-bit process, 24 with the sizes 8-aligned in a 64-bit one.
+            var info = typeof(Native).GetNestedType("SHQUERYRBINFO", BindingFlags.NonPublic);
+            Assert.Equal(IntPtr.Size == 8 ? 24 : 20, Marshal.SizeOf(info));
+            Assert.Equal(IntPtr.Size, (int)Marshal.OffsetOf(info, "i64Size"));
         }
     }
 }

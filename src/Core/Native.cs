@@ -29,10 +29,12 @@ namespace GalteLix.Core
             public ulong ullAvailExtendedVirtual;
         }
 
+        /// <summary>Packed in a 32-bit process (20 bytes), 8-aligned in a 64-bit one (24 bytes): cbSize, a DWORD,
+        /// is pointer-sized here so it also covers the 64-bit padding.</summary>
         [StructLayout(LayoutKind.Sequential, Pack = 1)]
         private struct SHQUERYRBINFO
         {
-            public int cbSize;
+            public IntPtr cbSize;
             public long i64Size;
             public long i64NumItems;
         }
@@ -76,7 +78,7 @@ namespace GalteLix.Core
             bytes = count = 0;
             try
             {
-                SHQUERYRBINFO info = new SHQUERYRBINFO { cbSize = Marshal.SizeOf(typeof(SHQUERYRBINFO)) };
+                SHQUERYRBINFO info = new SHQUERYRBINFO { cbSize = (IntPtr)Marshal.SizeOf(typeof(SHQUERYRBINFO)) };
                 if (SHQueryRecycleBin(null, ref info) != 0) return false;
                 bytes = info.i64Size;
                 count = info.i64NumItems;
