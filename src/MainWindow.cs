@@ -372,10 +372,11 @@ namespace GalteLix
         private void CloseDialog(bool result)
         {
             DialogLayer.Visibility = Visibility.Collapsed;
-            // The layer is hidden before the result is set, so a continuation that opens another
-            // dialog is not hidden afterwards.
-            _dialog?.TrySetResult(result);
+            // The layer is hidden and the field cleared before the result is set, so a continuation
+            // that opens another dialog keeps it open and its completion source in place.
+            var dialog = _dialog;
             _dialog = null;
+            dialog?.TrySetResult(result);
         }
         private void OnDialogOk(object s, RoutedEventArgs e) { CloseDialog(true); }
         private void OnDialogCancel(object s, RoutedEventArgs e) { CloseDialog(false); }

@@ -52,6 +52,15 @@ namespace GalteLix.Tests
                     Reg.Set(hive, path, name, value, kind);
                 }
                 foreach (var t in registryTweaks) ApplyAndRevert(t);
+
+                // A multi-string with other entries is not the value the op writes.
+                var multi = new RegOp(RegistryHive.CurrentUser, @"Software\GalteLixTest", "Multi", new[] { "a", "b" }, RegistryValueKind.MultiString, null, 1);
+                Reg.Set(RegistryHive.CurrentUser, @"Software\GalteLixTest", "Multi", new[] { "c" }, RegistryValueKind.MultiString);
+                Assert.False(multi.IsApplied());
+                multi.Apply();
+                Assert.True(multi.IsApplied());
+                multi.Revert();
+                Assert.Equal(new[] { "c" }, Reg.Get(RegistryHive.CurrentUser, @"Software\GalteLixTest", "Multi"));
             }
             finally { Reg.RemoveAdded(clean); }
         }

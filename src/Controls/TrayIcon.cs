@@ -70,6 +70,8 @@ public sealed class TrayIcon : IDisposable
         if (_disposed) return;
         _disposed = true;
         _icon.Visible = false;   // لا نترك أيقونة شبحية في شريط المهام
+        // The notify icon does not own its Icon, so its handle is released here.
+        _icon.Icon.Dispose();
         _icon.Dispose();
         _menu.Dispose();
     }

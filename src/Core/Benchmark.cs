@@ -32,7 +32,9 @@ namespace GalteLix.Core
             }
         }
 
-        public static (Snapshot before, Snapshot now) Load()
+        /// <summary>With <paramref name="throwOnReadError"/>, a file that exists but cannot be opened
+        /// or read throws instead of reading as "nothing stored".</summary>
+        public static (Snapshot before, Snapshot now) Load(bool throwOnReadError = false)
         {
             try
             {
@@ -43,7 +45,7 @@ namespace GalteLix.Core
                     return (data?.Baseline, data?.Latest);
                 }
             }
-            catch { return (null, null); }
+            catch (Exception ex) when (!throwOnReadError || ex is not (IOException or UnauthorizedAccessException)) { return (null, null); }
         }
 
         static void Save(Snapshot baseline, Snapshot latest)
@@ -56,7 +58,9 @@ namespace GalteLix.Core
         public static Snapshot MeasureAndStore()
         {
             var now = Measure();
-            var current = Load();
+            // A stored file that is locked or unreadable throws here rather than reading as a first
+            // run, so its baseline is never overwritten.
+            var current = Load(true);
             // The first stored result stays the baseline forever; only Latest is replaced on later
             // runs, until ResetBaseline promotes the latest result.
             var baseline = current.before ?? now;

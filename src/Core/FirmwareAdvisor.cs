@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using System.Linq;
 using System.Management;
 using System.Runtime.InteropServices;
@@ -43,9 +44,10 @@ namespace GalteLix.Core
                         var release = Text(item["ReleaseDate"]);
                         if (!string.IsNullOrWhiteSpace(release))
                         {
-                            // ReleaseDate is a CIM datetime string; if it cannot be converted, the
-                            // raw text is kept instead of leaving the date empty.
-                            try { snapshot.BiosDate = ManagementDateTimeConverter.ToDateTime(release).ToString("yyyy-MM-dd"); }
+                            // ReleaseDate is a CIM datetime string whose first eight digits are the
+                            // date, read as written with no time-zone shift; if it cannot be
+                            // converted, the raw text is kept instead of leaving the date empty.
+                            try { snapshot.BiosDate = DateTime.ParseExact(release.Substring(0, 8), "yyyyMMdd", CultureInfo.InvariantCulture).ToString("yyyy-MM-dd"); }
                             catch { snapshot.BiosDate = release; }
                         }
                         // Only the first BIOS entry is used.

@@ -60,6 +60,8 @@ public sealed class RegOp : TweakOp
         if (a is byte[] x && b is byte[] y) return x.SequenceEqual(y);
         if (a is int ia && b is int ib) return ia == ib;
         if (a is long la && b is long lb) return la == lb;
+        // Multi-strings compare entry by entry, as text without case like single strings.
+        if (a is string[] ma && b is string[] mb) return ma.SequenceEqual(mb, StringComparer.OrdinalIgnoreCase);
         // Strings and mixed kinds compare as text without case, so "ABC" matches "abc" and a DWORD
         // 1 matches the string "1".
         return string.Equals(a.ToString(), b.ToString(), StringComparison.OrdinalIgnoreCase);

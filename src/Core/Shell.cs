@@ -86,6 +86,8 @@ namespace GalteLix.Core
             // target at its own integrity level, not the caller's.
             if (Scheduler.RunAsUser(exe, args))
                 return true;
+            // explorer.exe hands no arguments on, so a launch that needs them fails here instead.
+            if (!string.IsNullOrEmpty(args)) return false;
             try
             {
                 Process.Start(new ProcessStartInfo(

@@ -684,7 +684,12 @@ namespace GalteLix.Core
                     };
                     _start.Start();
                 }
-                catch { StopCore(); }
+                catch
+                {
+                    // Only the watcher is dropped; the sets stay filled for IsConfiguredPath.
+                    try { _start?.Dispose(); } catch { }
+                    _start = null;
+                }
             }
         }
 

@@ -80,6 +80,8 @@ public partial class CleanerView : UserControl, IPage
         }
         catch (System.Exception ex)
         {
+            // UpdateTotal leaves an unscanned view alone, so the scanning label is replaced here.
+            TotalText.Text = "—";
             Toast.Invoke(ex.Message, ToastKind.Error);
         }
         finally

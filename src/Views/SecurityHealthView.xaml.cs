@@ -53,10 +53,11 @@ namespace GalteLix.Views
                 var checks = await Task.Run(SecurityHealth.Scan);
                 Checks = checks;
             }
-            catch
+            catch (Exception ex)
             {
-                // A failed scan leaves an empty list, which shows as a 0% score.
+                // A failed scan leaves an empty list, which shows as a 0% score, and says why.
                 Checks = new List<HealthCheck>();
+                Ui.Toast(ex.Message, ToastKind.Error);
             }
             finally
             {
