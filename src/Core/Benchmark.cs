@@ -33,7 +33,7 @@ namespace GalteLix.Core
         }
 
         /// <summary>With <paramref name="throwOnReadError"/>, a file that exists but cannot be opened
-        /// or read throws instead of reading as "nothing stored".</summary>
+        /// or read (locked, no access) throws instead of reading as "nothing stored".</summary>
         public static (Snapshot before, Snapshot now) Load(bool throwOnReadError = false)
         {
             try
@@ -58,8 +58,8 @@ namespace GalteLix.Core
         public static Snapshot MeasureAndStore()
         {
             var now = Measure();
-            // A stored file that is locked or unreadable throws here rather than reading as a first
-            // run, so its baseline is never overwritten.
+            // A stored file that is locked or cannot be read throws here rather than reading as a
+            // first run, so its baseline is not overwritten.
             var current = Load(true);
             // The first stored result stays the baseline forever; only Latest is replaced on later
             // runs, until ResetBaseline promotes the latest result.
