@@ -1,23 +1,10 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
-using System.Management;
-using System.Security.Principal;
 using System.Linq;
-using Microsoft.Win32;
-using System.Diagnostics.Eventing.Reader;
 using System.Runtime.Serialization.Json;
-using System.Security.AccessControl;
-using System.ServiceProcess;
 using System.Text;
 using System.Text.RegularExpressions;
-using System.Windows;
-using System.Windows.Controls;
-using System.Windows.Controls.Primitives;
-using System.Windows.Interop;
-using System.Windows.Markup;
-using System.Windows.Media.Animation;
-using System.Windows.Media.Effects;
 using System.Xml;
 
 namespace GalteLix.Core

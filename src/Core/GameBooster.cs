@@ -6,8 +6,6 @@ using System.Linq;
 using System.Runtime.InteropServices;
 using System.ServiceProcess;
 using System.Text;
-using System.Windows;
-using Microsoft.Win32;
 using Microsoft.Win32.SafeHandles;
 
 namespace GalteLix.Core

@@ -1,20 +1,5 @@
 using System;
-using System.Diagnostics.CodeAnalysis;
 using System.Globalization;
-using System.IO.Compression;
-using System.Management;
-using System.Runtime.CompilerServices;
-using System.Runtime.Serialization.Json;
-using System.Security;
-using System.Security.Cryptography;
-using System.Security.Principal;
-using System.Timers;
-using System.Windows;
-using System.Windows.Automation;
-using System.Windows.Controls;
-using System.Windows.Shell;
-using System.Windows.Threading;
-using Microsoft.Win32;
 
 namespace GalteLix.Core
 {

@@ -1,6 +1,5 @@
 using System;
 using System.Runtime.Serialization;
-using System.Runtime.Serialization.Json;
 
 namespace GalteLix.Core
 {

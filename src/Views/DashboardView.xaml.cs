@@ -1,11 +1,8 @@
 using System;
-using System.ComponentModel;
 using System.Linq;
-using System.Threading;
 using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Controls;
-using System.Windows.Media;
 using System.Windows.Media.Animation;
 using GalteLix.Core;
 using static GalteLix.Core.Ui;

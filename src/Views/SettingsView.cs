@@ -6,7 +6,6 @@ using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Controls;
 using Microsoft.Win32;
-using GalteLix.Controls;
 using GalteLix.Core;
 using static GalteLix.Core.Ui;
 

@@ -1,10 +1,5 @@
 using System;
-using System.Management;
-using System.Windows;
-using System.Windows.Controls;
-using GalteLix.Controls;
 using GalteLix.Core;
-using static GalteLix.Core.Ui;
 
 namespace GalteLix.Views
 {
