@@ -63,7 +63,7 @@ namespace GalteLix
             Closing += OnClosing;
             // Booster state can change off the UI thread, so the tray update is posted through the
             // dispatcher.
-            GameBooster.StateChanged += (_, __) => Dispatcher.BeginInvoke((Action)UpdateTrayVisibility);
+            GameBooster.StateChanged += (_, __) => Dispatcher.BeginInvoke(UpdateTrayVisibility);
         }
         private void OnLoaded(object sender, RoutedEventArgs e)
         {
@@ -454,7 +454,7 @@ namespace GalteLix
         {
             // Toasts can be raised from any thread, and a call from another thread is re-posted to
             // the UI thread.
-            if (!Dispatcher.CheckAccess()) { Dispatcher.BeginInvoke((Action)(() => ShowToast(message, kind))); return; }
+            if (!Dispatcher.CheckAccess()) { Dispatcher.BeginInvoke(() => ShowToast(message, kind)); return; }
             // A hidden window belongs to the tray, so the message goes to its balloon.
             if (!IsVisible) { _trayIcon?.Notify(message, kind); return; }
             string glyph; Brush accent;

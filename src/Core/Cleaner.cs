@@ -134,7 +134,7 @@ namespace GalteLix.Core
             list.Add(new CleanItem("browser", "Browser caches", "ذاكرة المتصفحات المؤقتة",
                 "Cached web files from Edge and Chrome. Logins, history and cookies are kept. Close the browsers first.",
                 "ملفات الويب المخزنة من Edge وChrome. تبقى تسجيلات الدخول والسجل والكوكيز. أغلق المتصفحات أولاً.",
-                (System.Func<System.Collections.Generic.IEnumerable<string>>)BrowserCaches,
+                BrowserCaches,
                 on: false));
 
             list.Add(new CleanItem("recycle", "Recycle Bin", "سلة المحذوفات",

@@ -191,7 +191,7 @@ namespace GalteLix.Core
             {
                 using (var baseKey = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry64))
                 using (var key = baseKey.OpenSubKey(path))
-                    return key?.GetValue(name) is int value ? value : (int?)null;
+                    return key?.GetValue(name) is int value ? value : null;
             }
             catch { return null; }
         }
