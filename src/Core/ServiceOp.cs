@@ -116,7 +116,7 @@ public sealed class ServiceOp : TweakOp
         SetStart(start, delayed == 1);
         // With no running flag saved, an Automatic (2) start type is taken to mean the service
         // should be running.
-        if (wasRunning == true || (wasRunning is null && start == 2)) // auto services start again
+        if (wasRunning == true || (wasRunning is null && start == (int)StartMode.Automatic)) // auto services start again
         {
             if (!StartService(_name))
                 throw new InvalidOperationException($"Service {_name} could not be returned to its original running state.");
@@ -163,7 +163,7 @@ public sealed class ServiceOp : TweakOp
         k.SetValue("Start", start, RegistryValueKind.DWord);
         // DelayedAutostart is written only for Automatic; other modes leave any existing flag
         // untouched.
-        if (start == 2) k.SetValue("DelayedAutostart", delayed ? 1 : 0, RegistryValueKind.DWord);
+        if (start == (int)StartMode.Automatic) k.SetValue("DelayedAutostart", delayed ? 1 : 0, RegistryValueKind.DWord);
     }
 
     private void Stop()

@@ -81,11 +81,10 @@ namespace GalteLix.Core
         }
 
         /// <summary>
-        /// Length must match HistoryLength, because priming and the point math use it and the array
-        /// length.
+        /// Sized by HistoryLength, which priming also uses; the point math uses the array length.
         /// </summary>
-        readonly double[] _cpuHistory = new double[60];
-        readonly double[] _ramHistory = new double[60];
+        readonly double[] _cpuHistory = new double[HistoryLength];
+        readonly double[] _ramHistory = new double[HistoryLength];
 
         PointCollection _cpuPoints = new PointCollection();
         PointCollection _cpuAreaPoints = new PointCollection();
