@@ -502,7 +502,7 @@ namespace GalteLix
                 var fade = new DoubleAnimation(0, TimeSpan.FromMilliseconds(250));
                 // A toast clicked away or pushed out earlier is already gone, and Remove on a
                 // missing child does nothing.
-                fade.Completed += (___, ____) => Toasts.Children.Remove(card);
+                fade.Completed += (_, __) => Toasts.Children.Remove(card);
                 card.BeginAnimation(OpacityProperty, fade);
             };
             timer.Start();

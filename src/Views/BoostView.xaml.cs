@@ -62,7 +62,7 @@ namespace GalteLix.Views
                 // StateChanged from being subscribed more than once.
                 if (_window != null) return;
                 _window = Window.GetWindow(this);
-                if (_window != null) _window.StateChanged += (_, __2) => UpdatePulse();
+                if (_window != null) _window.StateChanged += (_, __) => UpdatePulse();
             };
 
             FillGuide();
@@ -302,11 +302,11 @@ namespace GalteLix.Views
         {
             // Loc.Pick chooses the English or Arabic text for the current language, for both the
             // label and the value.
-            Spec S(string en, string ar, string ven, string var) =>
+            Spec S(string en, string ar, string valueEn, string valueAr) =>
                 new Spec
                 {
                     Label = Loc.Pick(en, ar),
-                    Value = Loc.Pick(ven, var),
+                    Value = Loc.Pick(valueEn, valueAr),
                 };
 
             FnList.ItemsSource = new List<Spec>
