@@ -14,10 +14,9 @@ public sealed class TrayIcon : IDisposable
 
     public TrayIcon(Action open, Action toggleBoost, Action exit)
     {
-        Icon icon;
         using var stream = System.Windows.Application.GetResourceStream(
             new Uri("pack://application:,,,/Assets/GalteLix.ico")).Stream;
-        icon = new Icon(stream, SystemInformation.SmallIconSize);
+        var icon = new Icon(stream, SystemInformation.SmallIconSize);
 
         _open = new ToolStripMenuItem("", null, (_, _) => open())
             { Font = new Font(SystemFonts.MenuFont, System.Drawing.FontStyle.Bold) };

@@ -50,8 +50,7 @@ namespace GalteLix.Views
             _busy = true; Raise(nameof(CanRefresh));
             try
             {
-                var checks = await Task.Run(SecurityHealth.Scan);
-                Checks = checks;
+                Checks = await Task.Run(SecurityHealth.Scan);
             }
             catch (Exception ex)
             {

@@ -23,10 +23,9 @@ namespace GalteLix.Views
 
         public async void OnShown()
         {
-            // Loading runs off the UI thread. The assignments below run back on it after the
+            // Loading runs off the UI thread. The assignments run back on it after the
             // await.
-            var items = await System.Threading.Tasks.Task.Run(() => StartupManager.Load(true));
-            _items = items;
+            _items = await System.Threading.Tasks.Task.Run(() => StartupManager.Load(true));
             List.ItemsSource = _items;
             Empty.Visibility = _items.Count == 0 ? Visibility.Visible : Visibility.Collapsed;
             UpdateCounter();
